@@ -275,7 +275,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
             IComponentIntegrator integrator = (IComponentIntegrator)launcher;
             try
             {
-                integrator.QueryComponentService(name, ref serviceId, ref result);
+                integrator.QueryComponentService(name, ref serviceId, out result);
             }
             catch (Exception)
             {
