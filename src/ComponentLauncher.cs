@@ -667,7 +667,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
                             stgDN.OpenKey_r(sci.Name, out stg);
                             if (!sci.SaveState(stg, persistStateFlag, pIUnkClientsEnum))
                             {
-                                MessageLogger.LogMessage("Failed to load state for " + sci.Name, MessageType.Debug);
+                                MessageLogger.LogMessage("Failed to save state for " + sci.Name, MessageType.Debug);
                             }
                         }
                         catch (Exception ex)
@@ -678,7 +678,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
             }
             catch (Exception)
             {
-                MessageLogger.LogMessage("LoadState - Invalid input pointer - pUnkStateContext", MessageType.Debug);
+                MessageLogger.LogMessage("SaveState - Invalid input pointer - pUnkStateContext", MessageType.Debug);
             }
         }
         #endregion

@@ -44,14 +44,15 @@ namespace ComponentManagerTests
         }
 
         [Fact]
-        public void MissingModuleFailsTheLaunchButNotTheOthers()
+        public void MissingModuleFailsTheLaunchButNotTheOthersAndTheFailureReachesTheSink()
         {
             bool launched;
             Host.Launch(new[] { "Components|Missing|StartOrder=1", "Components|Missing|Type=Missing.dll;Missing.Component" }
-                .Concat(Host.Component("Present", 2, typeof(Recorder))), out launched);
+                .Concat(Host.Component("Present", 2, typeof(Sink))), out launched);
 
             Assert.False(launched);
             Assert.Equal(new[] { "Present LoadConfiguration", "Present AcquireServices", "Present Start" }, Recorder.Calls);
+            Assert.Contains("Debug Failed to create instance - Missing", Sink.Messages);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Lornevia.CommonAndInterfaces.Interop.PersistState;
 using Lornevia.CommonAndInterfaces.Interop.StatusMessageManagement;
 using Lornevia.CommonAndInterfaces.Interop.StructuredParameterStorage;
@@ -44,7 +45,11 @@ namespace ComponentManagerTests
         }
     }
 
-    public class Sink : Recorder, IStatusMessageSink3
+    /// <summary>A service that only Sink serves. Mono gives an interface without a GuidAttribute an empty GUID, which every component matches.</summary>
+    [Guid("6A1C3F52-0B8E-4C1D-9A57-3E2B8D4F7C10")]
+    public interface ISinkService { }
+
+    public class Sink : Recorder, IStatusMessageSink3, ISinkService
     {
         public static readonly List<string> Messages = new List<string>();
         public void PostMessage(string severity, string messageId, string text) { Messages.Add(severity + " " + text); }
