@@ -10,6 +10,8 @@ namespace ComponentManagerTests
     public class Reg2XmlTests
     {
         private const string SourceKey = @"Software\ComponentManagerTests\Source";
+        /// <summary>The progress up to the copy, where Mono's missing COM activation ends the conversion.</summary>
+        private static readonly string[] CopyStepLines = new[] { "Opening registry storage...", "Opening registry storage finished", "Opening Xml storage...", "Opening Xml storage finished", "Copy storage..." };
         private static readonly string XmlFile = Path.Combine(Path.GetTempPath(), "ComponentManagerTests.xml");
 
         private static void WriteSourceKey()
@@ -29,7 +31,7 @@ namespace ComponentManagerTests
 
             Assert.False(Reg2Xml.Convert(SourceKey.Replace('\\', '|'), XmlFile, log, out result));
             Assert.Equal("Aborted, CopyStorage failed", result);
-            Assert.Equal(new[] { "Opening registry storage...", "Opening registry storage finished", "Opening Xml storage...", "Opening Xml storage finished", "Copy storage..." }, log.Lines.Take(5));
+            Assert.Equal(CopyStepLines, log.Lines.Take(5));
         }
 
         [Fact]
@@ -65,7 +67,7 @@ namespace ComponentManagerTests
                 form.Controls["sourcePath"].Text = SourceKey;
                 form.Controls["xmlFile"].Text = XmlFile;
                 convert.PerformClick();
-                Assert.Equal(new[] { "Opening registry storage...", "Opening registry storage finished", "Opening Xml storage...", "Opening Xml storage finished", "Copy storage..." }, log.Items.Cast<string>().Take(5));
+                Assert.Equal(CopyStepLines, log.Items.Cast<string>().Take(5));
                 Assert.Equal("Aborted, CopyStorage failed", log.Items.Cast<string>().Last());
             }
         }
