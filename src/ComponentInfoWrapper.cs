@@ -32,8 +32,8 @@ namespace Lornevia.ComponentManagement.ComponentManager
         /// </summary>
         public static bool IsNullOrEmpty(ComponentInfoWrapper ciw)
         {
-            // Throws if ciw itself is null; only a wrapper with neither interface counts as empty.
-            if (ciw.ci == null && ciw.oi == null)
+            // A null wrapper, or one with neither interface, counts as empty.
+            if (ciw == null || (ciw.ci == null && ciw.oi == null))
                 return true;
             return false;
         }

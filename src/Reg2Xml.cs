@@ -56,9 +56,11 @@ namespace Lornevia.ComponentManagement.ComponentManager
                 result = "Aborted, CopyStorage failed";
                 return false;
                 }
-            // Errors while saving are only logged, so "OK" is returned even when the file was not
-            // written.
-            SaveToFile(destination, xmlFile);
+            if (!SaveToFile(destination, xmlFile))
+                {
+                result = "Aborted, SaveToFile failed";
+                return false;
+                }
             result = "OK";
             pl = null;
             return true;
@@ -87,7 +89,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
             return destination;
             }
 
-        private static void SaveToFile(ParamStg destination, string path)
+        private static bool SaveToFile(ParamStg destination, string path)
             {
             try
                 {
@@ -97,15 +99,17 @@ namespace Lornevia.ComponentManagement.ComponentManager
                 if (xml == null)
                     {
                     LogMessage("Save to file failed, no interface");
-                    return;
+                    return false;
                     }
                 string res;
                 xml.SaveToXmlFileEx(path, null, out res);
                 LogMessage("Save to file finished");
+                return true;
                 }
             catch (Exception e)
                 {
                 LogMessage("Save to file failed => " + e.Message);
+                return false;
                 }
             }
 

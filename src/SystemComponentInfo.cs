@@ -378,10 +378,9 @@ namespace Lornevia.ComponentManagement.ComponentManager
 
         private void CreateUnmanagedComponent()
         {
-            // The Guid constructor throws FormatException on a malformed CLSID, and nothing here
-            // catches that.
-            Guid cid = new Guid(CLSID);
-            if (cid == Guid.Empty)
+            // A malformed CLSID is treated like an empty one: logged, and no instance is created.
+            Guid cid;
+            if (!Guid.TryParse(CLSID, out cid) || cid == Guid.Empty)
             {
                 MessageLogger.LogMessage("Failed to obtain guid from CLSID string - " + Name, MessageType.Debug);
                 return;

@@ -44,14 +44,16 @@ namespace ComponentManagerTests
         }
 
         [Fact]
-        public void MissingModuleFailsTheLaunchButNotTheOthersAndTheFailureReachesTheSink()
+        public void MissingModuleOrMalformedClsidFailsTheLaunchButNotTheOthersAndTheFailureReachesTheSink()
         {
             bool launched;
-            Host.Launch(new[] { "Components|Missing|StartOrder=1", "Components|Missing|Type=Missing.dll;Missing.Component" }
+            Host.Launch(new[] { "Components|BadClsid|StartOrder=0", "Components|BadClsid|CLSID=not-a-guid" }
+                .Concat(new[] { "Components|Missing|StartOrder=1", "Components|Missing|Type=Missing.dll;Missing.Component" })
                 .Concat(Host.Component("Present", 2, typeof(Sink))), out launched);
 
             Assert.False(launched);
             Assert.Equal(new[] { "Present LoadConfiguration", "Present AcquireServices", "Present Start" }, Recorder.Calls);
+            Assert.Contains("Debug Failed to create instance - BadClsid", Sink.Messages);
             Assert.Contains("Debug Failed to create instance - Missing", Sink.Messages);
         }
     }
