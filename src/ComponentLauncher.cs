@@ -323,8 +323,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
                 // out.
                 listOfRunningObjects.Add(sci.RunningInstance);
             }
-            IEnumUnknownImpl enumUnknownImpl = new IEnumUnknownImpl(listOfRunningObjects.GetEnumerator());
-            ppIEnumUnk = enumUnknownImpl;
+            ppIEnumUnk = new IEnumUnknownImpl(listOfRunningObjects.GetEnumerator());
         }
 
         /// <summary>
@@ -332,7 +331,6 @@ namespace Lornevia.ComponentManagement.ComponentManager
         /// </summary>
         void Interop.ComponentManagement.IComponentIntegrator.QueryComponentService(string pbstrComponentName, ref Guid riid, out object ppIUnkService)
         {
-            object objService;
             SystemComponentInfo component = _components.Find(delegate(SystemComponentInfo comp)
                 {
                     return comp.Name == pbstrComponentName;
@@ -342,12 +340,11 @@ namespace Lornevia.ComponentManagement.ComponentManager
                 // An unknown component name gives the same HRESULT as an unsupported interface.
                 Marshal.ThrowExceptionForHR(E_NOINTERFACE, new IntPtr(-1));
             }
-            bool OK = component.QueryInterface(ref riid, out objService);
+            bool OK = component.QueryInterface(ref riid, out ppIUnkService);
             if (!OK)
             {
                 Marshal.ThrowExceptionForHR(E_NOINTERFACE, new IntPtr(-1));
             }
-            ppIUnkService = objService;
         }
 
         /// <summary>

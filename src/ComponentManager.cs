@@ -187,7 +187,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
         {
             int elapsed = timer.Elapsed();
             string message = string.Format(CultureInfo.InvariantCulture, p, elapsed);
-            if (displayTimingInformation) MessageLogger.LogMessage(message, MessageType.Debug); ;
+            if (displayTimingInformation) MessageLogger.LogMessage(message, MessageType.Debug);
         }
 
         #region Initialization
@@ -338,7 +338,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
         /// </summary>
         internal int Total()
         {
-            TimeSpan elapsed = (DateTime.Now).Subtract(first);
+            TimeSpan elapsed = DateTime.Now.Subtract(first);
             return (int)elapsed.TotalMilliseconds;
         }
     }

@@ -150,7 +150,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
                 RunControlWrapper runcontrol = new RunControlWrapper(RunningInstance);
                 // The component gets its own subtree of the configuration, cloned at its name, not
                 // the shared cursor.
-                return runcontrol.LoadConfiguration((stg.Clone(Name)));
+                return runcontrol.LoadConfiguration(stg.Clone(Name));
             });
         }
 
@@ -258,11 +258,10 @@ namespace Lornevia.ComponentManagement.ComponentManager
         /// </summary>
         internal string ToString()
         {
-            string str = "SystemComponentInfo" +
+            return "SystemComponentInfo" +
                " - Name:" + Name +
                " CLSID:" + CLSID +
                " StartOrder:" + StartOrder.ToString(CultureInfo.InvariantCulture);
-            return str;
         }
 
         /// <summary>
@@ -415,13 +414,11 @@ namespace Lornevia.ComponentManagement.ComponentManager
         /// </summary>
         private void CheckModuleName( string binFolder )
         {
-            bool hasbinFolder = System.IO.Path.IsPathRooted(ModuleName);
-            if (hasbinFolder)
+            if (System.IO.Path.IsPathRooted(ModuleName))
                 return;
             if (!string.IsNullOrEmpty( ModuleName ))
             {
-                string tmp = binFolder + "/" + ModuleName;
-                ModuleName = tmp;
+                ModuleName = binFolder + "/" + ModuleName;
             }
         }
 
