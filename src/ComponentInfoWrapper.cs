@@ -69,12 +69,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
                 {
                     try
                     {
-                        if (oi != null)
-                        {
-                            return this.oi.Name;
-                        }
-                        else
-                            return null;
+                        return this.oi.Name;
                     }
                     catch (COMException ex)
                     {
@@ -96,10 +91,7 @@ namespace Lornevia.ComponentManagement.ComponentManager
                 {
                     try
                     {
-                        if (oi != null)
-                        {
-                            this.oi.Name = value;
-                        }
+                        this.oi.Name = value;
                     }
                     catch (COMException ex)
                     {
