@@ -180,13 +180,13 @@ namespace Lornevia.ComponentManagement.ComponentManager
         }
 
         /// <summary>
-        /// p must contain a {0} placeholder for the milliseconds. The message is built even when
+        /// format must contain a {0} placeholder for the milliseconds. The message is built even when
         /// timing display is off, and it is dropped then.
         /// </summary>
-        internal static void LogElapsedTime(string p)
+        internal static void LogElapsedTime(string format)
         {
             int elapsed = timer.Elapsed();
-            string message = string.Format(CultureInfo.InvariantCulture, p, elapsed);
+            string message = string.Format(CultureInfo.InvariantCulture, format, elapsed);
             if (displayTimingInformation) MessageLogger.LogMessage(message, MessageType.Debug);
         }
 
