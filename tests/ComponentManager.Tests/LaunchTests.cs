@@ -47,8 +47,8 @@ namespace ComponentManagerTests
         public void MissingModuleOrMalformedClsidFailsTheLaunchButNotTheOthersAndTheFailureReachesTheSink()
         {
             bool launched;
-            Host.Launch(new[] { "Components|BadClsid|StartOrder=0", "Components|BadClsid|CLSID=not-a-guid" }
-                .Concat(new[] { "Components|Missing|StartOrder=1", "Components|Missing|Type=Missing.dll;Missing.Component" })
+            Host.Launch(new[] { "Components|BadClsid|StartOrder=0", "Components|BadClsid|CLSID=not-a-guid",
+                "Components|Missing|StartOrder=1", "Components|Missing|Type=Missing.dll;Missing.Component" }
                 .Concat(Host.Component("Present", 2, typeof(Sink))), out launched);
 
             Assert.False(launched);
